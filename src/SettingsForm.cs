@@ -64,6 +64,7 @@ namespace TalkAppCompanion
             lblStatus.ForeColor = context.IsPaired ? Color.FromArgb(87, 242, 135) : Color.FromArgb(180, 180, 180);
             lblStatus.Location = new Point(18, 38);
             lblStatus.AutoSize = true;
+            lblStatus.UseMnemonic = false;
             pnlHeader.Controls.Add(lblStatus);
 
             this.Controls.Add(pnlHeader);
@@ -204,6 +205,7 @@ namespace TalkAppCompanion
             btnSave.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
             btnSave.FlatStyle = FlatStyle.Flat;
             btnSave.FlatAppearance.BorderSize = 0;
+            btnSave.UseMnemonic = false;
             btnSave.Click += (s, e) =>
             {
                 SaveAndHide();
