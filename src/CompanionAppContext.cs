@@ -14,7 +14,7 @@ namespace TalkAppCompanion
         private SettingsForm settingsForm;
         private NotifyIcon trayIcon;
         private Timer heartbeatTimer;
-        private KeyboardHook keyboardHook;
+        private InputHook inputHook;
         private JavaScriptSerializer serializer = new JavaScriptSerializer();
         private HashSet<string> heldKeys = new HashSet<string>();
         private Task lastAction = Task.CompletedTask;
@@ -42,7 +42,7 @@ namespace TalkAppCompanion
 
             try
             {
-                keyboardHook = new KeyboardHook(OnKey);
+                inputHook = new InputHook(OnKey);
             }
             catch (EntryPointNotFoundException)
             {
@@ -102,7 +102,7 @@ namespace TalkAppCompanion
         protected override void ExitThreadCore()
         {
             heartbeatTimer.Stop();
-            keyboardHook?.Dispose();
+            inputHook?.Dispose();
             trayIcon.Visible = false;
             settingsForm.Dispose();
             base.ExitThreadCore();

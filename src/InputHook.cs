@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace TalkAppCompanion
 {
-    public class KeyboardHook : IDisposable
+    public class InputHook : IDisposable
     {
         private const int WH_KEYBOARD_LL = 13;
         private const int WH_MOUSE_LL = 14;
@@ -30,12 +30,12 @@ namespace TalkAppCompanion
         private IntPtr keyboardHook;
         private IntPtr mouseHook;
 
-        public KeyboardHook(Action<string, bool> keyChanged)
+        public InputHook(Action<string, bool> keyChanged)
         {
             this.keyChanged = keyChanged;
             this.keyboardProc = OnKeyboard;
             this.mouseProc = OnMouse;
-            IntPtr module = Marshal.GetHINSTANCE(typeof(KeyboardHook).Module);
+            IntPtr module = Marshal.GetHINSTANCE(typeof(InputHook).Module);
             keyboardHook = SetWindowsHookEx(WH_KEYBOARD_LL, keyboardProc, module, 0);
             mouseHook = SetWindowsHookEx(WH_MOUSE_LL, mouseProc, module, 0);
         }
